@@ -1,0 +1,61 @@
+// Stand-in for the BepInEx mod loader: the plug-in attribute, the plug-in base class and its log source.
+using System;
+using System.Reflection;
+using UnityEngine;
+
+namespace BepInEx
+{
+    [AttributeUsage(AttributeTargets.Class)]
+    public class BepInPlugin : Attribute
+    {
+        public BepInPlugin(string GUID, string Name, string Version)
+        {
+            this.Name = Name;
+        }
+
+        public string Name { get; }
+    }
+
+    public abstract class BaseUnityPlugin : MonoBehaviour
+    {
+        protected BaseUnityPlugin()
+        {
+            Logger = new Logging.ManualLogSource(GetType().GetCustomAttribute<BepInPlugin>().Name);
+        }
+
+        protected Logging.ManualLogSource Logger { get; }
+    }
+}
+
+namespace BepInEx.Logging
+{
+    public class ManualLogSource
+    {
+        private readonly string sourceName;
+
+        public ManualLogSource(string sourceName)
+        {
+            this.sourceName = sourceName;
+        }
+
+        public void LogInfo(object data)
+        {
+            Log("Info", data);
+        }
+
+        public void LogWarning(object data)
+        {
+            Log("Warning", data);
+        }
+
+        public void LogError(object data)
+        {
+            Log("Error", data);
+        }
+
+        private void Log(string level, object data)
+        {
+            Console.WriteLine("[" + level + ":" + sourceName + "] " + data);
+        }
+    }
+}
